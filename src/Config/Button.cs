@@ -714,6 +714,195 @@ public class Button : Layout.IComponent {
         );
     }
 
+    public void Configure() {
+        // Draws a combo over every value of an enum, labelled through the given name function.
+        static void EnumCombo<T>(string label, ref T value, Func<T, string> name) where T : struct, Enum {
+            if (!ImGui.BeginCombo(label, name(value)))
+                return;
+            foreach (var option in Enum.GetValues<T>()) {
+                if (ImGui.Selectable(name(option), EqualityComparer<T>.Default.Equals(option, value)))
+                    value = option;
+            }
+            ImGui.EndCombo();
+        }
+
+        ImGui.SeparatorText("Bounds");
+        {
+            // The properties cannot be passed by ref, and the upper bounds use the old size and
+            // position, so a change in one is only clamped against the other on the next frame.
+            int x = X, y = Y, width = Width, height = Height;
+            ImGui.DragInt("X", ref x, 3f, 0, 1920 - Width, "%d", ImGuiSliderFlags.AlwaysClamp);
+            ImGui.DragInt("Y", ref y, 3f, 0, 1080 - Height, "%d", ImGuiSliderFlags.AlwaysClamp);
+            ImGui.DragInt("Width", ref width, 2f, MinWidth, 1920 - X, "%d", ImGuiSliderFlags.AlwaysClamp);
+            ImGui.DragInt("Height", ref height, 2f, MinHeight, 1080 - Y, "%d", ImGuiSliderFlags.AlwaysClamp);
+            X = x;
+            Y = y;
+            Width = width;
+            Height = height;
+        }
+
+        ImGui.Spacing();
+
+        ImGui.DragInt("Outline Size", ref OutlineSize, 0.1f, 0, 128, "%d", ImGuiSliderFlags.AlwaysClamp);
+        ImGui.DragFloat("Text Stroke Size", ref StrokeSize, 0.01f, 0, 5, "%.2f", ImGuiSliderFlags.AlwaysClamp);
+        Util.ImGuiUtil.DragFloatPercent("Border Radius", ref BorderRadius, 0.01f, 0, 1, "%.0f%%", ImGuiSliderFlags.AlwaysClamp);
+        // A scale factor on the text or icon, further limited by the button's own size in Render.
+        ImGui.DragFloat("Max Text Size", ref MaxTextSize, 0.01f, 0.05f, 5, "%.2fx", ImGuiSliderFlags.AlwaysClamp);
+        ImGui.DragFloat("Fade Speed", ref FadeSpeed, 0.1f, 0.1f, 100, "%.1f/s", ImGuiSliderFlags.AlwaysClamp);
+
+        ImGui.SeparatorText("Display");
+
+        EnumCombo("Action", ref Action, action => action.ToString());
+        switch (Action) {
+            case ActionType.Vanilla:
+                EnumCombo("Vanilla Action", ref VanillaAction, ActionName);
+                if (VanillaAction is VanillaInputAction.Up or VanillaInputAction.Down or VanillaInputAction.Left or VanillaInputAction.Right) {
+                    ImGui.Checkbox("Include Move-Only Binds", ref IncludeMoveOnly);
+                    ImGui.Checkbox("Include Dash-Only Binds", ref IncludeDashOnly);
+                } else if (VanillaAction == VanillaInputAction.Dash) {
+                    var flags = (int)CombineDashWithDemo;
+                    ImGui.CheckboxFlags("Demo: Alternate Color", ref flags, (int)DashDemoCombination.AltColor);
+                    ImGui.CheckboxFlags("Demo: Squish Text/Icon", ref flags, (int)DashDemoCombination.Squish);
+                    CombineDashWithDemo = (DashDemoCombination)flags;
+                } else if (VanillaAction == VanillaInputAction.Pause) {
+                    ImGui.Checkbox("Combine with ESC", ref CombinePauseWithESC);
+                }
+                break;
+
+            case ActionType.Modded: {
+                if (ImGui.BeginCombo("Mod", ModdedAction.Mod)) {
+                    foreach (var module in Everest.Modules.Where(HasButtonBindings)) {
+                        // Choosing another mod starts on its first binding; choosing the current
+                        // one again keeps the chosen binding.
+                        if (ImGui.Selectable(module.Metadata.Name, IsSelectedModule(module)) && IsUsedByModules(module)) {
+                            var first = module.SettingsType.GetProperties().First(p => p.PropertyType == typeof(ButtonBinding));
+                            ModdedAction = (module.Metadata.Name, first.Name);
+                        }
+                    }
+                    ImGui.EndCombo();
+                }
+
+                var selected = Everest.Modules.FirstOrDefault(IsSelectedModule);
+                if (selected is not null && HasButtonBindings(selected)) {
+                    if (ImGui.BeginCombo("Mod Action", ModdedAction.Action)) {
+                        foreach (var property in selected.SettingsType.GetProperties().Where(p => p.PropertyType == typeof(ButtonBinding))) {
+                            if (ImGui.Selectable(property.Name, property.Name == ModdedAction.Action))
+                                ModdedAction = (selected.Metadata.Name, property.Name);
+                        }
+                        ImGui.EndCombo();
+                    }
+                } else if (!string.IsNullOrEmpty(ModdedAction.Mod)) {
+                    ImGui.TextDisabled($"'{ModdedAction.Mod}' is not loaded or has no button bindings");
+                }
+                break;
+            }
+
+            case ActionType.Direct:
+            case ActionType.Combo: {
+                ImGui.TextDisabled(Action == ActionType.Combo ? "Pressed while all of these are held:" : "Pressed while any of these is held:");
+                for (int i = 0; i < DirectAction.Keys.Count; i++) {
+                    ImGui.PushID($"Key{i}");
+                    var remove = ImGui.SmallButton("Remove");
+                    ImGui.SameLine();
+                    ImGui.Text($"Key: {DirectAction.Keys[i]}");
+                    ImGui.PopID();
+                    if (remove)
+                        DirectAction.Keys.RemoveAt(i--);
+                }
+                for (int i = 0; i < DirectAction.Buttons.Count; i++) {
+                    ImGui.PushID($"Button{i}");
+                    var remove = ImGui.SmallButton("Remove");
+                    ImGui.SameLine();
+                    ImGui.Text($"Button: {DirectAction.Buttons[i]}");
+                    ImGui.PopID();
+                    if (remove)
+                        DirectAction.Buttons.RemoveAt(i--);
+                }
+
+                if (ImGui.BeginCombo("Add Key", "Select a key...")) {
+                    foreach (var key in Enum.GetValues<Keys>()) {
+                        if (!DirectAction.Keys.Contains(key) && ImGui.Selectable(key.ToString()))
+                            DirectAction.Keys.Add(key);
+                    }
+                    ImGui.EndCombo();
+                }
+
+                if (ImGui.Button("Add Button"))
+                    ImGui.OpenPopup("Add Button##Popup");
+                if (ImGui.BeginPopup("Add Button##Popup")) {
+                    // SetButtonState toggles, so choosing a button already in the list removes it.
+                    foreach (var button in Enum.GetValues<Buttons>()) {
+                        if (ImGui.Selectable(button.ToString(), DirectAction.Buttons.Contains(button)))
+                            SetButtonState(button);
+                    }
+                    ImGui.EndPopup();
+                }
+                break;
+            }
+        }
+
+        ImGui.Spacing();
+
+        EnumCombo("Display Type", ref Display, DisplayName);
+        if (Display == DisplayType.CustomText) {
+            // Empty pressed texts fall back to the resting text in Render.
+            ImGui.InputText("Text", ref CustomText, 65535);
+            ImGui.InputTextWithHint("Text (Pressed)", "Same as Text", ref CustomTextPressed, 65535);
+            ImGui.InputTextWithHint("Text (Pressed Alt)", "Same as Text", ref CustomTextPressedAlt, 65535);
+            ImGui.InputTextWithHint("Text (Pressed Alt 2)", "Same as Text", ref CustomTextPressedAlt2, 65535);
+        } else if (Display == DisplayType.CustomIcon) {
+            // Every call runs (no short-circuit), and the textures are fetched again on any change.
+            var changed = Util.ImGuiUtil.InputRotatableTexture("Icon", ref CustomIconPath, ref CustomIconRotation);
+            changed |= Util.ImGuiUtil.InputRotatableTexture("Icon (Pressed)", ref CustomIconPathPressed, ref CustomIconRotationPressed, "Same as Icon");
+            changed |= Util.ImGuiUtil.InputRotatableTexture("Icon (Pressed Alt)", ref CustomIconPathPressedAlt, ref CustomIconRotationPressedAlt, "Same as Icon");
+            changed |= Util.ImGuiUtil.InputRotatableTexture("Icon (Pressed Alt 2)", ref CustomIconPathPressedAlt2, ref CustomIconRotationPressedAlt2, "Same as Icon");
+            if (changed)
+                FetchTextures();
+        }
+
+        ImGui.Spacing();
+
+        EnumCombo("Show Condition", ref Condition, ConditionName);
+        ImGui.Checkbox("Show Multiple Binds", ref ShowMultipleBinds);
+
+        ImGui.SeparatorText("Colors");
+        // "Pressed Alt" is used by demo dashes, move-only binds and ESC; "Pressed Alt 2" by
+        // dash-only binds.
+        Effects.ColorConfig.Configure(ref ForegroundColor, "Foreground");
+        Effects.ColorConfig.Configure(ref ForegroundPressedColor, "Foreground (Pressed)");
+        Effects.ColorConfig.Configure(ref ForegroundPressedAltColor, "Foreground (Pressed Alt)");
+        Effects.ColorConfig.Configure(ref ForegroundPressedAlt2Color, "Foreground (Pressed Alt 2)");
+
+        ImGui.Spacing();
+
+        Effects.ColorConfig.Configure(ref BackgroundColor, "Background");
+        Effects.ColorConfig.Configure(ref BackgroundPressedColor, "Background (Pressed)");
+        Effects.ColorConfig.Configure(ref BackgroundPressedAltColor, "Background (Pressed Alt)");
+        Effects.ColorConfig.Configure(ref BackgroundPressedAlt2Color, "Background (Pressed Alt 2)");
+
+        ImGui.Spacing();
+
+        Effects.ColorConfig.Configure(ref OutlineColor, "Outline");
+        Effects.ColorConfig.Configure(ref OutlinePressedColor, "Outline (Pressed)");
+        Effects.ColorConfig.Configure(ref OutlinePressedAltColor, "Outline (Pressed Alt)");
+        Effects.ColorConfig.Configure(ref OutlinePressedAlt2Color, "Outline (Pressed Alt 2)");
+
+        ImGui.Spacing();
+
+        var stroke = StrokeColor.ToVec4();
+        ImGui.ColorEdit4("Text Stroke", ref stroke);
+        StrokeColor = stroke.ToColor();
+        var strokePressed = StrokePressedColor.ToVec4();
+        ImGui.ColorEdit4("Text Stroke (Pressed)", ref strokePressed);
+        StrokePressedColor = strokePressed.ToColor();
+        var strokePressedAlt = StrokePressedAltColor.ToVec4();
+        ImGui.ColorEdit4("Text Stroke (Pressed Alt)", ref strokePressedAlt);
+        StrokePressedAltColor = strokePressedAlt.ToColor();
+        var strokePressedAlt2 = StrokePressedAlt2Color.ToVec4();
+        ImGui.ColorEdit4("Text Stroke (Pressed Alt 2)", ref strokePressedAlt2);
+        StrokePressedAlt2Color = strokePressedAlt2.ToColor();
+    }
+
     /// <summary>
     /// Keeps this button's position, binding, text and icon settings, and takes only the sizes,
     /// fade speed and colours from the other component. This cast throws if the other component is

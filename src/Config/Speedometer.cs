@@ -1,12 +1,10 @@
 using ImGuiNET;
 using System;
-using System.Numerics;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Celeste.Mod.Helpers;
 using Celeste.Mod.InputDisplay.Effects;
-using Celeste.Mod.InputDisplay.GUI;
 using Celeste.Mod.InputDisplay.Util;
 using Monocle;
 

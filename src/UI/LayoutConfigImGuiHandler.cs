@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Numerics;
 using Celeste.Mod.ImGuiHelper;
 using Celeste.Mod.InputDisplay.Config;
-using Celeste.Mod.InputDisplay.Config.Layout;
 using ImGuiNET;
 
 namespace Celeste.Mod.InputDisplay.UI;

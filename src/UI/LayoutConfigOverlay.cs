@@ -120,7 +120,7 @@ public class LayoutConfigOverlay : Overlay
         _originalLayout = originalLayout;
 
         // The overlay edits this copy. Cancel discards it by not copying back.
-        Layout = _originalLayout.Clone(ignoreInvalid: false);
+        Layout = _originalLayout.Clone(allowBuiltIn: false);
     }
 
     /// <summary>
