@@ -112,7 +112,7 @@ public static class HiresRenderer {
 }
 
 public class Player : Entity {
-    public const int StNormal = 0, StDash = 2, StPickup = 8, StStarFly = 19;
+    public const int StDash = 2, StPickup = 8, StStarFly = 19;
 
     public readonly StateMachine StateMachine = new();
     public Level level;

@@ -206,7 +206,7 @@ public static class TextMenuExt {
         public bool FadeVisible;
         private float alpha;
 
-        public EaseInSubHeaderExt(string title, bool initiallyVisible, TextMenu containingMenu, string? icon = null) {
+        public EaseInSubHeaderExt(string title, bool initiallyVisible, TextMenu containingMenu) {
             Title = title;
             Container = containingMenu;
             FadeVisible = initiallyVisible;

@@ -22,8 +22,6 @@ namespace Celeste.Mod {
         public string Name;
         public Version Version;
         public string DLL;
-        public List<EverestModuleMetadata> Dependencies = new();
-        [YamlIgnore] public string PathDirectory;
     }
 
     public abstract class EverestModule {
@@ -85,20 +83,16 @@ namespace Celeste.Mod {
                 folder = Path.GetFullPath(folder);
                 Content.Folders.Add(folder);
                 foreach (EverestModuleMetadata metadata in Metadata.Deserialize<List<EverestModuleMetadata>>(File.ReadAllText(Path.Combine(folder, "everest.yaml")))) {
-                    metadata.PathDirectory = folder;
                     if (string.IsNullOrEmpty(metadata.DLL)) continue;
                     string path = Path.GetFullPath(Path.Combine(folder, metadata.DLL));
                     // An assembly that is loaded already, as a test's reference to the mod is, is not loaded twice.
                     Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == AssemblyName.GetAssemblyName(path).Name)
                         ?? Assembly.LoadFrom(path);
                     Type type = assembly.GetTypes().First(t => typeof(EverestModule).IsAssignableFrom(t) && !t.IsAbstract);
-                    Register((EverestModule) Activator.CreateInstance(type)!, metadata);
+                    var module = (EverestModule) Activator.CreateInstance(type)!;
+                    module.Metadata = metadata;
+                    Modules.Add(module);
                 }
-            }
-
-            internal static void Register(EverestModule module, EverestModuleMetadata metadata) {
-                module.Metadata = metadata;
-                Modules.Add(module);
             }
         }
 

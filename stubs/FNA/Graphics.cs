@@ -7,7 +7,7 @@ using SDL2;
 
 namespace Microsoft.Xna.Framework.Graphics;
 
-public enum SpriteSortMode { Deferred, Immediate }
+public enum SpriteSortMode { Deferred }
 
 public enum SpriteEffects { None }
 
@@ -130,12 +130,13 @@ public class Effect {
 }
 
 public sealed class TextureCollection {
-    private readonly Dictionary<int, Texture2D> slots = new();
+    private readonly SortedDictionary<int, Texture2D> slots = new();
 
-    public Texture2D? this[int index] {
-        get => slots.GetValueOrDefault(index);
-        set => slots[index] = value!;
+    public Texture2D this[int index] {
+        set => slots[index] = value;
     }
+
+    public override string ToString() => string.Join(" ", slots.Select(slot => $"{slot.Key}={slot.Value.Name}"));
 }
 
 public class GraphicsDevice {
@@ -158,7 +159,7 @@ public class GraphicsDevice {
     public void DrawUserIndexedPrimitives<T>(PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int numVertices,
         int[] indexData, int indexOffset, int primitiveCount) where T : struct, IVertexType {
         IEnumerable<T> vertices = vertexData.Skip(vertexOffset).Take(numVertices);
-        Screen.Add($"{CurrentEffect?.ToString() ?? "no effect"} triangles {primitiveCount} at {string.Join(" ", vertices)}");
+        Screen.Add($"{CurrentEffect?.ToString() ?? "no effect"} textures {Textures} triangles {primitiveCount} at {string.Join(" ", vertices)}");
     }
 }
 
@@ -213,7 +214,7 @@ public class SpriteBatch {
         if (!begun) throw new InvalidOperationException("Begin must be called before calling Draw.");
         string line = $"{what} at {Vector2.Transform(position, matrix)} scale {scale} color {color}";
         if (rotation != 0f) line += " rotation " + Format.F(rotation);
-        if (effect != null) line += " in " + effect;
+        if (effect != null) line += $" in {effect} textures {device.Textures}";
         if (device.RenderTarget != null) line += " on " + device.RenderTarget.Name;
         device.Screen.Add(line);
     }

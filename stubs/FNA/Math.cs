@@ -42,21 +42,16 @@ public struct Vector2 : IEquatable<Vector2> {
     public override string ToString() => $"({Format.F(X)},{Format.F(Y)})";
 }
 
-public struct Vector3 : IEquatable<Vector3> {
+public struct Vector3 {
     public float X, Y, Z;
 
     public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
     public Vector3(Vector2 xy, float z) : this(xy.X, xy.Y, z) { }
 
-    public static bool operator ==(Vector3 a, Vector3 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-    public bool Equals(Vector3 other) => this == other;
-    public override bool Equals(object? obj) => obj is Vector3 other && this == other;
-    public override int GetHashCode() => HashCode.Combine(X, Y, Z);
     public override string ToString() => $"({Format.F(X)},{Format.F(Y)})";
 }
 
-public struct Vector4 : IEquatable<Vector4> {
+public struct Vector4 {
     public float X, Y, Z, W;
 
     public Vector4(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
@@ -64,11 +59,6 @@ public struct Vector4 : IEquatable<Vector4> {
     public static Vector4 One => new(1f, 1f, 1f, 1f);
 
     public static Vector4 operator /(Vector4 a, float s) => new(a.X / s, a.Y / s, a.Z / s, a.W / s);
-    public static bool operator ==(Vector4 a, Vector4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
-    public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
-    public bool Equals(Vector4 other) => this == other;
-    public override bool Equals(object? obj) => obj is Vector4 other && this == other;
-    public override int GetHashCode() => HashCode.Combine(X, Y, Z, W);
     public override string ToString() => $"({Format.F(X)},{Format.F(Y)},{Format.F(Z)},{Format.F(W)})";
 }
 
@@ -76,11 +66,9 @@ public struct Point {
     public int X, Y;
 
     public Point(int x, int y) { X = x; Y = y; }
-
-    public override string ToString() => $"({X},{Y})";
 }
 
-public struct Rectangle : IEquatable<Rectangle> {
+public struct Rectangle {
     public int X, Y, Width, Height;
 
     public Rectangle(int x, int y, int width, int height) { X = x; Y = y; Width = width; Height = height; }
@@ -106,12 +94,6 @@ public struct Rectangle : IEquatable<Rectangle> {
         Height += vertical * 2;
     }
 
-    public static bool operator ==(Rectangle a, Rectangle b) => a.X == b.X && a.Y == b.Y && a.Width == b.Width && a.Height == b.Height;
-    public static bool operator !=(Rectangle a, Rectangle b) => !(a == b);
-    public bool Equals(Rectangle other) => this == other;
-    public override bool Equals(object? obj) => obj is Rectangle other && this == other;
-    public override int GetHashCode() => HashCode.Combine(X, Y, Width, Height);
-    public override string ToString() => $"({X},{Y} {Width}x{Height})";
 }
 
 public struct Matrix {
@@ -153,7 +135,7 @@ public struct Matrix {
     public override string ToString() => $"[scale {Format.F(M11)},{Format.F(M22)} move {Format.F(M41)},{Format.F(M42)}]";
 }
 
-public struct Color : IEquatable<Color> {
+public struct Color {
     public byte R, G, B, A;
 
     public Color(int r, int g, int b, int a) {
@@ -186,10 +168,5 @@ public struct Color : IEquatable<Color> {
     public static Color operator *(Color color, float scale) => new(
         (int) (color.R * scale), (int) (color.G * scale), (int) (color.B * scale), (int) (color.A * scale));
 
-    public static bool operator ==(Color a, Color b) => a.R == b.R && a.G == b.G && a.B == b.B && a.A == b.A;
-    public static bool operator !=(Color a, Color b) => !(a == b);
-    public bool Equals(Color other) => this == other;
-    public override bool Equals(object? obj) => obj is Color other && this == other;
-    public override int GetHashCode() => HashCode.Combine(R, G, B, A);
     public override string ToString() => $"rgba({R},{G},{B},{A})";
 }

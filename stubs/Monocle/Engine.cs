@@ -13,8 +13,7 @@ public class Engine {
     public static string ContentDirectory { get; set; } = "Content";
     public static Matrix ScreenMatrix => Matrix.Identity;
     public static float RawDeltaTime => 1f / 60f;
-    public static float TimeRate = 1f;
-    public static float DeltaTime => RawDeltaTime * TimeRate;
+    public static float DeltaTime => RawDeltaTime;
 
     private static Scene? scene;
 
@@ -58,7 +57,7 @@ public class Engine {
 public class Scene {
     public readonly EntityList Entities;
     public readonly Tracker Tracker;
-    public float TimeActive, RawTimeActive;
+    public float RawTimeActive;
     public bool Paused;
 
     public Scene() {
@@ -73,7 +72,6 @@ public class Scene {
     }
 
     public virtual void Update() {
-        TimeActive += Engine.DeltaTime;
         RawTimeActive += Engine.RawDeltaTime;
         Entities.UpdateLists();
         if (!Paused) Entities.Update();
@@ -161,7 +159,7 @@ public class Entity {
 
     public virtual void Update() {
         foreach (Component component in components.ToArray()) {
-            if (component.Active && component.Entity == this) component.Update();
+            if (component.Entity == this) component.Update();
         }
     }
 
@@ -181,7 +179,6 @@ public class Entity {
 
 public class Component {
     public Entity? Entity;
-    public bool Active = true;
 
     public virtual void Update() { }
 
@@ -194,7 +191,6 @@ public class Component {
 /// </summary>
 public class Coroutine : Component {
     public Stack<IEnumerator> enumerators = new();
-    public bool Finished;
     public bool RemoveOnComplete;
     private float waitTimer;
 
@@ -203,10 +199,7 @@ public class Coroutine : Component {
         RemoveOnComplete = removeOnComplete;
     }
 
-    public Coroutine(bool removeOnComplete = true) {
-        RemoveOnComplete = removeOnComplete;
-        Finished = true;
-    }
+    public Coroutine(bool removeOnComplete = true) => RemoveOnComplete = removeOnComplete;
 
     public override void Update() {
         if (waitTimer > 0f) {
@@ -228,14 +221,12 @@ public class Coroutine : Component {
             return;
         }
 
-        Finished = true;
         if (RemoveOnComplete) RemoveSelf();
     }
 
     public void Replace(IEnumerator functionCall) {
         enumerators.Clear();
         enumerators.Push(functionCall);
-        Finished = false;
         waitTimer = 0f;
     }
 }

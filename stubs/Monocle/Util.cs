@@ -57,24 +57,19 @@ public class Wiggler {
 }
 
 public class VirtualTexture {
-    public readonly string Path;
     public readonly Texture2D Texture;
 
     /// <summary>A PNG under the content folder; its size is read from the file's header.</summary>
     public VirtualTexture(string path) {
-        Path = path;
         byte[] header = new byte[24];
-        using (FileStream file = File.OpenRead(System.IO.Path.Combine(Engine.ContentDirectory, path))) {
+        using (FileStream file = File.OpenRead(Path.Combine(Engine.ContentDirectory, path))) {
             file.ReadExactly(header);
         }
         Texture = new Texture2D(path, BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(20)));
     }
 
     /// <summary>One of the game's own textures, which the stand-in knows by name and size only.</summary>
-    internal VirtualTexture(string name, int width, int height) {
-        Path = name;
-        Texture = new Texture2D(name, width, height);
-    }
+    internal VirtualTexture(string name, int width, int height) => Texture = new Texture2D(name, width, height);
 
     public Texture2D Texture_Safe => Texture;
     public int Width => Texture.Width;
