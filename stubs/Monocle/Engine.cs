@@ -32,7 +32,8 @@ public class Engine {
 
     public Engine() {
         Instance = this;
-        Graphics = new GraphicsDeviceManager();
+        // One graphics device for the process: effects made on it stay bound to it when the game starts again.
+        Graphics ??= new GraphicsDeviceManager();
         Draw.SpriteBatch = new SpriteBatch(GraphicsDevice);
     }
 

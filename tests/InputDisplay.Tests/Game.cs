@@ -27,6 +27,13 @@ public sealed class Game : IDisposable {
 
     public void Dispose() {
         Celeste.Program.Quit();
+        // The devices outlive the game, so what a test left held is let go before the next one starts.
+        Monocle.MInput.Keyboard.Held.Clear();
+        Monocle.MInput.Mouse.HeldLeft = false;
+        foreach (Monocle.GamePadData pad in Monocle.MInput.GamePads) {
+            pad.Held.Clear();
+            pad.LeftStick = default;
+        }
         Directory.Delete(Folder, true);
     }
 
