@@ -24,8 +24,10 @@ public static class Program {
         Engine.ContentDirectory = Path.Combine(gameFolder, "Content");
         engine = new Engine();
         frames = 0;
+        MInput.Reset();
         Everest.Modules.Clear();
         Everest.Content.Folders.Clear();
+        Everest.Modules.Add(new TAS.TasModule());
         Everest.Loader.LoadMod(modFolder);
         Dialog.Load();
         GFX.Load();

@@ -159,7 +159,8 @@ public class GraphicsDevice {
     public void DrawUserIndexedPrimitives<T>(PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int numVertices,
         int[] indexData, int indexOffset, int primitiveCount) where T : struct, IVertexType {
         IEnumerable<T> vertices = vertexData.Skip(vertexOffset).Take(numVertices);
-        Screen.Add($"{CurrentEffect?.ToString() ?? "no effect"} textures {Textures} triangles {primitiveCount} at {string.Join(" ", vertices)}");
+        Screen.Add($"{CurrentEffect?.ToString() ?? "no effect"} textures {Textures} triangles {primitiveCount} at {string.Join(" ", vertices)}"
+            + (RenderTarget != null ? " on " + RenderTarget.Name : ""));
     }
 }
 

@@ -32,7 +32,8 @@ public class Engine {
 
     public Engine() {
         Instance = this;
-        Graphics = new GraphicsDeviceManager();
+        // One graphics device for the process, as in the game: the effects made on it stay bound to it.
+        Graphics ??= new GraphicsDeviceManager();
         Draw.SpriteBatch = new SpriteBatch(GraphicsDevice);
     }
 
@@ -47,6 +48,8 @@ public class Engine {
 
     protected virtual void RenderCore() {
         if (Scene == null) return;
+        // The game's frame is drawn to the screen, whatever target was set before it.
+        if (GraphicsDevice.RenderTarget != null) GraphicsDevice.SetRenderTarget(null);
         Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp, DepthStencilState.Default,
             RasterizerState.CullNone, null, ScreenMatrix);
         Scene.Render();

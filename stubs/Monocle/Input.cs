@@ -14,6 +14,17 @@ public static class MInput {
     /// <summary>True once a gamepad was used after the keyboard, false once a key was pressed after a gamepad.</summary>
     internal static bool ControllerHasFocus;
 
+    /// <summary>A new game starts with nothing held and the keyboard in use.</summary>
+    internal static void Reset() {
+        Keyboard.Held.Clear();
+        Mouse.HeldLeft = false;
+        foreach (GamePadData pad in GamePads) {
+            pad.Held.Clear();
+            pad.LeftStick = Vector2.Zero;
+        }
+        ControllerHasFocus = false;
+    }
+
     internal static void Update() {
         Keyboard.Update();
         Mouse.Update();
