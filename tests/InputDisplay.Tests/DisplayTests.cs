@@ -369,4 +369,20 @@ public class DisplayTests {
             TAS.Manager.Controller = null;
         }
     }
+
+    [Fact]
+    public void The_effect_sources_declare_exactly_the_parameters_their_code_sets() {
+        using var game = new Game();
+        Use(At(100, _ => { }), Speedometer.Default.Apply(s => s.X = 300));
+
+        var set = Regex.Matches(game.Run("frame 10"), @"(\w+)\{([^}]*)\}").GroupBy(m => m.Groups[1].Value)
+            .ToDictionary(g => g.Key, g => g.SelectMany(m => Regex.Matches(m.Groups[2].Value, @"(\w+)=").Select(p => p.Groups[1].Value)).ToHashSet());
+        Assert.Equal(["Button", "CircleBackground", "Color", "PrimitiveColor"], set.Keys.Order());
+        foreach (var (effect, parameters) in set) {
+            string source = File.ReadAllText(Path.Combine(Game.ModFolder, "Effects", "InputDisplay", effect + ".fx"));
+            var declared = Regex.Matches(source, @"^(?:float\w*|int)\s+(\w+)\s*(?:\[\d+\])?\s*;", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
+            Assert.Equal(parameters.Order(), declared.Order());
+            Assert.Matches(@"technique\s+\w+\s*\{\s*pass\s+\w+\s*\{[^}]*compile [vp]s_", source);
+        }
+    }
 }
