@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Celeste;
@@ -41,7 +42,7 @@ public class DisplayTests {
     private static float Needle(string screen) {
         string line = Lines(screen).Single(l => l.StartsWith("PrimitiveColor{"));
         var tip = Regex.Matches(line[line.IndexOf(" at ")..], @"\((-?[\d.]+),(-?[\d.]+)\)").Take(2)
-            .Select(m => new Vector2(float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value))).Aggregate((a, b) => (a + b) / 2f);
+            .Select(m => new Vector2(float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture))).Aggregate((a, b) => (a + b) / 2f);
         float offset = 25 * MathF.PI / 180f;
         float angle = (MathF.Atan2(tip.Y - 220, tip.X - 220) - MathF.PI / 2 - offset + 4 * MathF.PI) % (2 * MathF.PI);
         return MathF.Round(angle / (2 * MathF.PI - 2 * offset) * 400f);
@@ -55,9 +56,10 @@ public class DisplayTests {
 
         HiresRenderer.DrawToBuffer = true;
         try {
-            string[] screen = Lines(game.Run("frame"));
+            string buffered = game.Run("frame");
+            string[] screen = Lines(buffered);
             Assert.Equal("target InputDisplay/overlay-target", screen[1]);
-            Drawn(game.Run("frame"), jump, "on InputDisplay/overlay-target");
+            Drawn(buffered, jump, "on InputDisplay/overlay-target");
             Assert.Equal("target screen", screen[^2]);
             Assert.Equal("InputDisplay/overlay-target at (-1,-1) scale (1,1) color rgba(255,255,255,255)", screen[^1]);
         } finally {
@@ -70,6 +72,8 @@ public class DisplayTests {
         Drawn(game.Run("frame 10"), jump);
         InputDisplayModule.Settings.Enabled = false;
         Assert.DoesNotContain("jumps.png", game.Run("frame 10"));
+        InputDisplayModule.Settings.Enabled = true;
+        Drawn(game.Run("frame"), "jumps.png at (420,1000) scale (1,1) color rgba(1,1,1,1)"); // a tenth of the way in, eased
     }
 
     [Fact]
