@@ -259,6 +259,8 @@ public class DisplayTests {
             Drawn(game.Run("key -Left", "frame"), "dot_outline at (148,148)");
             Input.Initialize();
             Drawn(game.Run("key A", "frame"), "dot_outline at (100,148)");
+            // The display's own joystick has no dead zone, unlike the game's.
+            Drawn(game.Run("key -A", "stick 0.2 0", "frame"), "dot_outline at (157.6,148)");
         } finally {
             Settings.Instance = new Settings();
         }
