@@ -184,7 +184,8 @@ public class DisplayTests {
     public void Direct_buttons_light_by_any_key_or_button_and_combos_only_by_all() {
         using var game = new Game();
         Use(At(100, b => (b.Action, b.DirectAction) = (ActionType.Direct, ([Keys.A, Keys.S], [Buttons.Back]))),
-            At(300, b => (b.Action, b.DirectAction) = (ActionType.Combo, ([Keys.A, Keys.LeftShift], []))));
+            At(300, b => (b.Action, b.DirectAction, b.Display, b.CustomText, b.CustomTextPressed) =
+                (ActionType.Combo, ([Keys.A, Keys.LeftShift], []), DisplayType.CustomText, "Combo", "ALL")));
 
         string screen = game.Run("frame 10", "key S", "frame");
         Drawn(screen, "text \"Direct\"");
@@ -195,7 +196,9 @@ public class DisplayTests {
         screen = game.Run("key A", "frame");
         Drawn(screen, "text \"Combo\"");
         Drawn(screen, "BindFades=[0,0,", "at (296,96)");
-        Drawn(game.Run("key LeftShift", "frame"), "BindFades=[1,0,", "at (296,96)");
+        screen = game.Run("key LeftShift", "frame");
+        Drawn(screen, "text \"ALL\"");
+        Drawn(screen, "BindFades=[1,0,", "at (296,96)");
     }
 
     [Fact]
