@@ -77,8 +77,9 @@ public class LayoutConfigImGuiHandler : ImGuiHandler {
 
         if (ImGui.Button("Save Layout Changes")) {
             config.Confirm();
-            // Returns immediately after Confirm/Cancel without ImGui.End, so the rest of this
+            // Returns right after Confirm/Cancel, closing what was begun, so the rest of this
             // frame's UI is skipped once the editor is left.
+            ImGui.End();
             return;
         } 
         ImGui.SameLine();
@@ -92,6 +93,8 @@ public class LayoutConfigImGuiHandler : ImGuiHandler {
             ImGui.Spacing();
             if (ImGui.Button("Yes")) {
                 config.Cancel();
+                ImGui.EndPopup();
+                ImGui.End();
                 return;
             }
             ImGui.SameLine();

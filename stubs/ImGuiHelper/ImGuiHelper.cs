@@ -1,9 +1,10 @@
 // Stand-in for the ImGui helper mod (Celeste.Mod.ImGuiHelper): it owns a real ImGui context at
-// 1920x1080 and, each frame that has handlers, feeds the mouse to ImGui, runs every handler and
+// 1920x1080 and, each frame that has handlers, feeds the mouse and typed text to ImGui, runs every handler and
 // puts the text ImGui drew that frame on the screen, with where it was drawn. It also adds the two ImGui calls the served
 // ImGui.NET build lacks.
 using System.Text;
 using ImGuiNET;
+using Microsoft.Xna.Framework.Input;
 using Monocle;
 
 namespace Celeste.Mod.ImGuiHelper {
@@ -32,12 +33,22 @@ namespace Celeste.Mod.ImGuiHelper {
             io.DeltaTime = Engine.RawDeltaTime;
             io.AddMousePosEvent(MInput.Mouse.Position.X, MInput.Mouse.Position.Y);
             io.AddMouseButtonEvent(0, MInput.Mouse.CheckLeftButton);
+            TypeCharacters(io);
             ImGui.NewFrame();
             uint balance = ImGui.GetID("balance");
             foreach (ImGuiHandler handler in Handlers.ToArray()) handler.Render();
             if (ImGui.GetID("balance") != balance) throw new InvalidOperationException("An ImGui handler left a Begin without its End.");
             ImGui.Render();
             screen.AddRange(DrawnText());
+        }
+
+        /// <summary>The letters, digits and spaces pressed this frame, as typed text; Shift gives capitals.</summary>
+        private static void TypeCharacters(ImGuiIOPtr io) {
+            bool shift = MInput.Keyboard.Check(Keys.LeftShift) || MInput.Keyboard.Check(Keys.RightShift);
+            foreach (Keys key in Enum.GetValues<Keys>().Where(MInput.Keyboard.Pressed)) {
+                if (key is >= Keys.A and <= Keys.Z) io.AddInputCharacter((uint) ((shift ? 'A' : 'a') + (key - Keys.A)));
+                else if (key is >= Keys.D0 and <= Keys.D9 or Keys.Space) io.AddInputCharacter((uint) key);
+            }
         }
 
         /// <summary>
