@@ -93,6 +93,7 @@ public class LayoutConfigImGuiHandler : ImGuiHandler {
             ImGui.Spacing();
             if (ImGui.Button("Yes")) {
                 config.Cancel();
+                ImGui.CloseCurrentPopup();
                 ImGui.EndPopup();
                 ImGui.End();
                 return;
@@ -203,7 +204,8 @@ public class LayoutConfigImGuiHandler : ImGuiHandler {
                     config.Layout.Components.Remove(config.ActiveComponent);
                     config.ActiveComponent = null;
                     // The popup and window must be closed before returning, otherwise ImGui's
-                    // begin/end stack is left unbalanced.
+                    // begin/end stack is left unbalanced and the popup stays open.
+                    ImGui.CloseCurrentPopup();
                     ImGui.EndPopup();
                     ImGui.End();
                     return;
