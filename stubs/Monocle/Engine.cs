@@ -32,7 +32,8 @@ public class Engine {
 
     public Engine() {
         Instance = this;
-        Graphics = new GraphicsDeviceManager();
+        // One graphics device for the process, as in the game: effects made on it stay usable.
+        Graphics ??= new GraphicsDeviceManager();
         Draw.SpriteBatch = new SpriteBatch(GraphicsDevice);
     }
 

@@ -20,6 +20,8 @@ public sealed class Game : IDisposable {
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
             File.WriteAllText(SettingsFile, settings);
         }
+        // Keys held by an earlier game in this process are let go.
+        Monocle.MInput.Keyboard.Held.Clear();
         Celeste.Program.Start(ModFolder, Folder);
     }
 
