@@ -1,9 +1,11 @@
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Celeste;
 using Celeste.Mod.ImGuiHelper;
 using Celeste.Mod.InputDisplay;
 using Celeste.Mod.InputDisplay.Config;
 using Celeste.Mod.InputDisplay.UI;
+using Celeste.Mod.InputDisplay.Util;
 using Monocle;
 
 namespace InputDisplay.Tests;
@@ -134,6 +136,25 @@ public class EditorTests {
         Drag(game, (200, 94), (200, 400));
 
         Assert.Equal((60, 160, 240, 20), Bounds(Assert.Single(SavedLayout(game))));
+    }
+
+    [Fact]
+    public void Hovering_sets_the_cursor_style_through_sdl() {
+        using var game = new Game();
+        // SDL makes cursors only with a display: .ci/run gives the tests one.
+        Assert.NotEqual(0u, SDL2.SDL.SDL_WasInit(SDL2.SDL.SDL_INIT_VIDEO));
+        Open(game);
+        Click(game, "Add Button");
+        Click(game, (124, 124));
+
+        var cursors = (Dictionary<CursorStyle, IntPtr>) typeof(CursorUtil).GetField("cursorPointers", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        foreach (((int X, int Y) at, CursorStyle style) in new[] {
+            ((152, 124), CursorStyle.ResizeW_E), ((124, 152), CursorStyle.ResizeN_S), ((94, 94), CursorStyle.ResizeNW_SE),
+            ((154, 94), CursorStyle.ResizeNE_SW), ((124, 124), CursorStyle.ResizeN_S_W_E), ((500, 500), CursorStyle.Normal),
+        }) {
+            game.Run($"mouse {at.X} {at.Y}", "frame");
+            Assert.Equal((style, cursors.GetValueOrDefault(style)), (style, SDL2.SDL.SDL_GetCursor()));
+        }
     }
 
     [Fact]
