@@ -201,6 +201,8 @@ public class ColorConfig {
     }
     
     public static void Configure(ref ColorConfig config, string label) {
+        // Clone and ApplySettings copies share their colours, so the edit goes to a copy of its own.
+        config = (ColorConfig) config.MemberwiseClone();
         static string TypeName(ColorEffect.ColorType type) => type switch {
             ColorEffect.ColorType.Solid        => "Solid Color",
             ColorEffect.ColorType.PurpleSunset => "Purple Sunset",

@@ -97,6 +97,24 @@ public class EditorTests {
     }
 
     [Fact]
+    public void Discarding_leaves_the_colours_the_layout_had() {
+        using var game = new Game();
+        Open(game);
+        Click(game, "Add Button");
+        Click(game, "Save Layout Changes");
+        string kept = InputDisplayModuleSettings.Serializer.Serialize(InputDisplayModule.Settings.CurrentLayout);
+
+        game.Run("frame 10", "tap C", "frame 20");
+        Click(game, (124, 124));
+        Click(game, "Solid Color");
+        Click(game, "Purple Sunset");
+        Click(game, "Discard Layout Changes");
+        Click(game, "Yes");
+
+        Assert.Equal(kept, InputDisplayModuleSettings.Serializer.Serialize(InputDisplayModule.Settings.CurrentLayout));
+    }
+
+    [Fact]
     public void The_search_tooltip_fades_with_the_menu() {
         using var game = new Game();
 
