@@ -27,7 +27,8 @@ public class LayoutConfigImGuiHandler : ImGuiHandler {
         ImGui.SetNextWindowSize(new Vector2(600, 360), ImGuiCond.Appearing);
         // Passing the ref flag lets the window's close button clear it; the value is written back
         // to settings after the window.
-        if(showGettingStarted && ImGui.Begin("Getting Started", ref showGettingStarted))
+        bool showGuide = showGettingStarted;
+        if(showGuide && ImGui.Begin("Getting Started", ref showGettingStarted))
         {
             ImGui.TextWrapped("Welcome to the Input Display layout editor!");
             ImGui.Separator();
@@ -57,8 +58,9 @@ public class LayoutConfigImGuiHandler : ImGuiHandler {
             {
                 showGettingStarted = false;
             }
-            ImGui.End();
         }
+        // End matches Begin whatever it returned, so a collapsed guide is ended too.
+        if(showGuide) ImGui.End();
 
         // Written back after the guide so both the close button and "Close Guide" persist.
         InputDisplayModule.Settings.LayoutShowGettingStarted = showGettingStarted;

@@ -232,6 +232,14 @@ public class EditorTests {
         Open(game);
         Assert.Contains("imgui Getting Started at", game.Run("frame"));
 
+        // A double click on the title collapses the guide to its title bar, and again opens it.
+        game.Run("mouse 800 362", "frame", "mouse 800 362 down", "frame", "mouse 800 362 up", "frame", "mouse 800 362 down", "frame", "mouse 800 362 up");
+        string collapsed = game.Run("frame");
+        Assert.Contains("imgui Getting Started at", collapsed);
+        Assert.DoesNotContain("imgui Welcome", collapsed);
+        game.Run("frame 20", "mouse 800 362 down", "frame", "mouse 800 362 up", "frame", "mouse 800 362 down", "frame", "mouse 800 362 up");
+        Assert.Contains("imgui Welcome", game.Run("frame"));
+
         // The window's close button, at the right of its title bar (the window is 600 wide from x 660).
         Assert.DoesNotContain("imgui Getting Started at", Click(game, (1245, 370)));
 
