@@ -43,15 +43,18 @@ public static class Input {
     public static VirtualButton Jump, Dash, Grab, CrouchDash, Talk, Pause, ESC, QuickRestart;
     public static VirtualButton MenuLeft, MenuRight, MenuUp, MenuDown, MenuConfirm, MenuCancel, MenuJournal;
 
+    private static VirtualInput[] own = [];
+
     /// <summary>
     /// Builds the inputs from the settings' bindings, then raises the loader's event; built again,
-    /// the old inputs are dropped first, after the loader's deregister event.
+    /// the game's old inputs are deregistered first, after the loader's deregister event.
     /// </summary>
     public static void Initialize() {
         if (MoveX != null) {
             Everest.Events.Input.Deregister();
-            MInput.VirtualInputs.Clear();
+            foreach (VirtualInput input in own) input.Deregister();
         }
+        int first = MInput.VirtualInputs.Count;
         Settings s = Settings.Instance;
         MoveX = new VirtualIntegerAxis(s.Left, s.Right, Gamepad, VirtualInput.OverlapBehaviors.TakeNewer);
         MoveY = new VirtualIntegerAxis(s.Up, s.Down, Gamepad, VirtualInput.OverlapBehaviors.TakeNewer);
@@ -73,6 +76,7 @@ public static class Input {
         MenuConfirm = new VirtualButton(s.Confirm, Gamepad);
         MenuCancel = new VirtualButton(s.Cancel, Gamepad);
         MenuJournal = new VirtualButton(s.Journal, Gamepad);
+        own = MInput.VirtualInputs.Skip(first).ToArray();
         Everest.Events.Input.Initialize();
     }
 

@@ -260,7 +260,11 @@ public class DisplayTests {
         try {
             Settings.Instance.Left = new Binding { Keyboard = { Keys.A } };
             Drawn(game.Run("key -Left", "frame"), "dot_outline at (148,148)");
+            var registered = (List<VirtualInput>) typeof(MInput).GetField("VirtualInputs", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+            int count = registered.Count;
             Input.Initialize();
+            // The old joysticks went on the deregister event, as the game's own inputs did.
+            Assert.Equal(count, registered.Count);
             Drawn(game.Run("key A", "frame"), "dot_outline at (100,148)");
             // The display's own joystick has no dead zone, unlike the game's.
             Drawn(game.Run("key -A", "stick 0.2 0", "frame"), "dot_outline at (157.6,148)");
