@@ -1,5 +1,8 @@
 // The stand-in game: loads a mod from its folder as the loader does and plays it from typed lines
-// (see README.md): the player's devices and the game's own actions.
+// (see README.md): the player's devices, the game's own actions and the host state the mod reads.
+// A line that fails prints its error on standard error, and the next line is read.
+using System.ComponentModel;
+using System.Reflection;
 using Celeste.Mod;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -14,7 +17,13 @@ public static class Program {
     public static void Main(string[] args) {
         Start(args.Length > 0 ? args[0] : ".", Environment.CurrentDirectory);
         string line;
-        while ((line = Console.ReadLine()) != null && line.Trim() != "quit") Console.Write(Run(line));
+        while ((line = Console.ReadLine()) != null && line.Trim() != "quit") {
+            try {
+                Console.Write(Run(line));
+            } catch (Exception e) {
+                Console.Error.WriteLine(e.Message);
+            }
+        }
         Quit();
     }
 
@@ -27,6 +36,7 @@ public static class Program {
         MInput.Reset();
         Everest.Modules.Clear();
         Everest.Content.Folders.Clear();
+        Everest.Modules.Add(new Mod.Core.CoreModule());
         Everest.Modules.Add(new TAS.TasModule());
         Everest.Loader.LoadMod(modFolder);
         Dialog.Load();
@@ -103,6 +113,22 @@ public static class Program {
                 menu.Add(new SearchToolTip());
                 foreach (EverestModule module in Everest.Modules) module.CreateModMenuSection(menu, Engine.Scene is Level, null);
                 Engine.Scene.Add(menu);
+                break;
+            case "setting":
+                FieldInfo setting = typeof(Settings).GetField(args[0]) ?? throw new ArgumentException("no setting " + args[0]);
+                setting.SetValue(Settings.Instance, TypeDescriptor.GetConverter(setting.FieldType).ConvertFromInvariantString(args[1]));
+                break;
+            case "bind":
+                var binding = typeof(Settings).GetField(args[0])?.GetValue(Settings.Instance) as Binding ?? throw new ArgumentException("no binding " + args[0]);
+                binding.Keyboard.AddRange(args[1..].Select(name => Enum.Parse<Keys>(name, true)));
+                Input.Initialize();
+                break;
+            case "tas":
+                TAS.Manager.Running = args[0] != "off";
+                TAS.Manager.Controller = new() { Current = new() { Actions = args[0] == "controller" ? StudioCommunication.Actions.ControllerInputDisplay : StudioCommunication.Actions.None } };
+                break;
+            case "buffer":
+                HiresRenderer.DrawToBuffer = args[0] == "on";
                 break;
             default:
                 throw new ArgumentException("unknown command " + words[0]);

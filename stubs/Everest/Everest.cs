@@ -1,6 +1,6 @@
 // Stand-in for the game's mod loader (Celeste.Mod): modules and their settings bases, metadata, the
 // loader itself (everest.yaml -> DLL -> the EverestModule subclass), content over the mods'
-// folders, the input events, button bindings, logging, the core module's settings and the fake
+// folders, the input events, button bindings, logging, the loader's core module and the fake
 // entry assembly.
 using System.Reflection;
 using Celeste.Mod.Core;
@@ -158,14 +158,26 @@ namespace Celeste.Mod {
 }
 
 namespace Celeste.Mod.Core {
-    public class CoreModuleSettings {
-        public ButtonBinding ToggleDebugConsole = new(new Binding { Keyboard = { Microsoft.Xna.Framework.Input.Keys.OemTilde } });
-        public ButtonBinding DebugConsole = new(new Binding { Keyboard = { Microsoft.Xna.Framework.Input.Keys.F1 } });
-        public ButtonBinding ToggleMountainFreeCam = new(new Binding { Keyboard = { Microsoft.Xna.Framework.Input.Keys.F5 } });
+    public class CoreModuleSettings : EverestModuleSettings {
+        public ButtonBinding ToggleDebugConsole { get; set; } = new(new Binding { Keyboard = { Microsoft.Xna.Framework.Input.Keys.OemTilde } });
+        public ButtonBinding DebugConsole { get; set; } = new(new Binding { Keyboard = { Microsoft.Xna.Framework.Input.Keys.F1 } });
+        public ButtonBinding ToggleMountainFreeCam { get; set; } = new(new Binding { Keyboard = { Microsoft.Xna.Framework.Input.Keys.F5 } });
     }
 
-    public static class CoreModule {
-        public static CoreModuleSettings Settings = new();
+    /// <summary>The loader's own module, which the stand-in game loads first under the loader's name.</summary>
+    public class CoreModule : EverestModule {
+        public static CoreModuleSettings Settings { get; private set; }
+
+        public CoreModule() {
+            Metadata = new() { Name = "Everest", Version = new(1, 4465, 0) };
+            _Settings = Settings = new CoreModuleSettings();
+        }
+
+        public override Type SettingsType => typeof(CoreModuleSettings);
+
+        public override void Load() { }
+
+        public override void Unload() { }
     }
 }
 

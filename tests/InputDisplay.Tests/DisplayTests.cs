@@ -54,17 +54,12 @@ public class DisplayTests {
         string jump = "jumps.png at (420,1000) scale (1,1) color rgba(255,255,255,255)";
         Drawn(game.Run("frame 10"), jump);
 
-        HiresRenderer.DrawToBuffer = true;
-        try {
-            string buffered = game.Run("frame");
-            string[] screen = Lines(buffered);
-            Assert.Equal("target InputDisplay/overlay-target", screen[1]);
-            Drawn(buffered, jump, "on InputDisplay/overlay-target");
-            Assert.Equal("target screen", screen[^2]);
-            Assert.Equal("InputDisplay/overlay-target at (-1,-1) scale (1,1) color rgba(255,255,255,255)", screen[^1]);
-        } finally {
-            HiresRenderer.DrawToBuffer = false;
-        }
+        string buffered = game.Run("buffer on", "frame", "buffer off");
+        string[] screen = Lines(buffered);
+        Assert.Equal("target InputDisplay/overlay-target", screen[1]);
+        Drawn(buffered, jump, "on InputDisplay/overlay-target");
+        Assert.Equal("target screen", screen[^2]);
+        Assert.Equal("InputDisplay/overlay-target at (-1,-1) scale (1,1) color rgba(255,255,255,255)", screen[^1]);
 
         Assert.DoesNotContain("jumps.png", game.Run("pause", "frame 10"));
         Assert.DoesNotContain("jumps.png", game.Run("scene overworld", "frame 10"));
@@ -369,17 +364,13 @@ public class DisplayTests {
         Assert.True(UsingController());
         Assert.DoesNotContain("CircleBackground{", game.Run("pad -A", "key C", "frame 10"));
 
-        TAS.Manager.Running = true;
-        TAS.Manager.Controller = new() { Current = new() { Actions = StudioCommunication.Actions.ControllerInputDisplay } };
         try {
-            Drawn(game.Run("frame"), "CircleBackground{");
+            Drawn(game.Run("tas controller", "frame"), "CircleBackground{");
             Assert.True(UsingController());
-            TAS.Manager.Controller.Current.Actions = StudioCommunication.Actions.None;
-            Assert.DoesNotContain("CircleBackground{", game.Run("key -C", "pad A", "frame 10"));
+            Assert.DoesNotContain("CircleBackground{", game.Run("tas on", "key -C", "pad A", "frame 10"));
             Assert.True(UsingController());
         } finally {
-            TAS.Manager.Running = false;
-            TAS.Manager.Controller = null;
+            game.Run("tas off");
         }
     }
 
