@@ -67,9 +67,10 @@ public static class InputDisplayModuleMenu {
                 try {
                     using FileStream fs = File.OpenRead(result.Path);
                     using StreamReader reader = new(fs);
-                    // A file that fails to parse is logged and skipped, leaving the layout list
-                    // and the selection unchanged.
-                    Layout layout = InputDisplayModuleSettings.Deserializer.Deserialize<Layout>(reader);
+                    // A file that fails to parse or holds no layout is logged and skipped, leaving
+                    // the layout list and the selection unchanged.
+                    Layout layout = InputDisplayModuleSettings.Deserializer.Deserialize<Layout>(reader)
+                        ?? throw new InvalidDataException("The file holds no layout.");
                     Settings.Layouts.Add(layout);
                     Settings.LayoutIndex = Settings.Layouts.Count - 1;
                 } catch (Exception ex) {

@@ -157,8 +157,8 @@ namespace Celeste.Mod.InputDisplay.Config {
             ColorEffect.Begin(IndicatorColor, spriteBatchMatrix);
             GFX.Gui["dot_outline"].DrawCentered(
                 new Vector2(
-                    x + h / 2 + Math.Clamp(analogX, -1, 1) * (w / 2),
-                    y + w / 2 + Math.Clamp(analogY, -1, 1) * (h / 2)),
+                    x + w / 2 + Math.Clamp(analogX, -1, 1) * (w / 2),
+                    y + h / 2 + Math.Clamp(analogY, -1, 1) * (h / 2)),
                 Color.White * fade,
                 IndicatorSize * scale
             );
@@ -182,10 +182,10 @@ namespace Celeste.Mod.InputDisplay.Config {
             var radiusX = X + hitboxRadius;
             var radiusY = Y + hitboxRadius;
 
-            // The upper bounds come from the stored size, not the edited radius, so the clamp is
-            // only approximate once the radius changes.
-            ImGui.DragInt("X", ref radiusX, 3, 0, 1920 - Width, "%d", ImGuiSliderFlags.AlwaysClamp);
-            ImGui.DragInt("Y", ref radiusY, 3, 0, 1080 - Height, "%d", ImGuiSliderFlags.AlwaysClamp);
+            // The bounds keep the circle on screen for the radius before this frame's edit, so the
+            // clamp is only approximate once the radius changes.
+            ImGui.DragInt("X", ref radiusX, 3, hitboxRadius, 1920 - hitboxRadius, "%d", ImGuiSliderFlags.AlwaysClamp);
+            ImGui.DragInt("Y", ref radiusY, 3, hitboxRadius, 1080 - hitboxRadius, "%d", ImGuiSliderFlags.AlwaysClamp);
             ImGui.DragInt("Radius", ref hitboxRadius, 2, 0, 512, "%d", ImGuiSliderFlags.AlwaysClamp);
 
             // Turning centre and radius back into bounds; a radius of 0 gives a zero-sized

@@ -159,7 +159,7 @@ public class Speedometer : Layout.IComponent {
             ColorEffect.Begin(TextColor, spriteBatchMatrix);
             for (int i = 0; i < LargeTicks; i++) {
                 float angle = i * (2 * (float)Math.PI - AngleOffset * 2) / (LargeTicks - 1) + AngleOffset + (float)Math.PI / 2;
-                var pos = center + Calc.AngleToVector(angle, r - LargeTickLength * 1.1f - labelSize);
+                var pos = center + Calc.AngleToVector(angle, r - LargeTickLength * scale * 1.1f - labelSize);
                 // Labels run linearly from 0 up to MaxSpeed and are shown with no decimals.
                 float speed = MaxSpeed / (LargeTicks - 1) * i;
                 string speedText = speed.ToString("F0");
@@ -303,9 +303,9 @@ public class Speedometer : Layout.IComponent {
             int radius = Math.Min(Width, Height) / 2;
             var x = X + radius;
             var y = Y + radius;
-            // The limits assume a 1920x1080 layout space.
-            ImGui.DragInt("X", ref x, 3f, 0, 1920 - Width, "%d", ImGuiSliderFlags.AlwaysClamp);
-            ImGui.DragInt("Y", ref y, 3f, 0, 1080 - Height, "%d", ImGuiSliderFlags.AlwaysClamp);
+            // The limits keep the circle inside a 1920x1080 layout space.
+            ImGui.DragInt("X", ref x, 3f, radius, 1920 - radius, "%d", ImGuiSliderFlags.AlwaysClamp);
+            ImGui.DragInt("Y", ref y, 3f, radius, 1080 - radius, "%d", ImGuiSliderFlags.AlwaysClamp);
             ImGui.DragInt("Radius", ref radius, 2f, 0, 512, "%d", ImGuiSliderFlags.AlwaysClamp);
             X = x - radius;
             Y = y - radius;

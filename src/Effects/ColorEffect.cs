@@ -13,6 +13,9 @@ namespace Celeste.Mod.InputDisplay.Effects;
 /// W is used as the alpha. The texture is loaded lazily and cleared when the type or path changes.
 /// </summary>
 public class ColorConfig {
+    // ReSharper disable once InconsistentNaming
+    private static readonly Vector2 DefaultScrollSpeed = new Vector2(120);
+    // Static fields are set in the order they are declared, so this comes after the speed it reads.
     public static readonly ColorConfig Transparent = Color(0x00000000);
 
     public ColorEffect.ColorType Type;
@@ -25,8 +28,6 @@ public class ColorConfig {
     public Vector2 TextureScale = Vector2.One;
 
     private MTexture? texture;
-    // ReSharper disable once InconsistentNaming
-    private static readonly Vector2 DefaultScrollSpeed = new Vector2(120);
 
     // Required by YamlDotNet.
     public ColorConfig() {

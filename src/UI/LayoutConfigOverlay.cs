@@ -323,6 +323,7 @@ public class LayoutConfigOverlay : Overlay
                             _resizeLocation = ResizeLocation.Left;
 
                             _resizeStartX = mouseX;
+                            _resizeStartY = mouseY;
 
                             _resizeBounds = hovered.Bounds;
                             _resizeComponent = hovered;
@@ -336,6 +337,7 @@ public class LayoutConfigOverlay : Overlay
                             _resizeLocation = ResizeLocation.Right;
 
                             _resizeStartX = mouseX;
+                            _resizeStartY = mouseY;
 
                             _resizeBounds = hovered.Bounds;
                             _resizeComponent = hovered;
@@ -349,6 +351,7 @@ public class LayoutConfigOverlay : Overlay
                             _resizeLocation = ResizeLocation.Top;
 
                             _resizeStartY = mouseY;
+                            _resizeStartX = mouseX;
 
                             _resizeBounds = hovered.Bounds;
                             _resizeComponent = hovered;
@@ -362,6 +365,7 @@ public class LayoutConfigOverlay : Overlay
                             _resizeLocation = ResizeLocation.Bottom;
 
                             _resizeStartY = mouseY;
+                            _resizeStartX = mouseX;
 
                             _resizeBounds = hovered.Bounds;
                             _resizeComponent = hovered;
@@ -492,10 +496,10 @@ public class LayoutConfigOverlay : Overlay
                         component.Y = y + dy;
                     }
 
-                    if (_selectedComponents.Length > 0)
+                    if (_selectedComponents.Contains(_dragComponents[0].component))
                     {
-                        // The hull moves with the group, keeping the drag grab area under the
-                        // components without recomputing the union.
+                        // The hull moves with the group when the group is what is dragged, keeping
+                        // the drag grab area under the components without recomputing the union.
                         _selectedBounds.X = x;
                         _selectedBounds.Y = y;
 

@@ -148,6 +148,8 @@ public class EditorTests {
         using var game = new Game();
         Open(game);
         Click(game, "Add Button");
+        // A click on an edge, as on the middle, makes the component active.
+        Assert.Contains(Active, Click(game, (124, 152)));
 
         Drag(game, (152, 124), (300, 124));
         Drag(game, (94, 153), (60, 180));
@@ -203,9 +205,11 @@ public class EditorTests {
 
         string screen = Drag(game, (50, 300), (320, 140));
         Assert.Contains("pixel at (92,92) scale (264,64) color rgba(103,129,138,153)", screen);
+        // A component outside the selection drags alone, and the selection's hull stays.
+        Assert.Contains("pixel at (92,92) scale (264,64) color rgba(103,129,138,153)", Drag(game, (124, 624), (124, 724)));
         Drag(game, (200, 124), (200, 324));
 
-        Assert.Equal([(300, 300, 48, 48), (100, 600, 48, 48), (100, 300, 48, 48)],
+        Assert.Equal([(300, 300, 48, 48), (100, 700, 48, 48), (100, 300, 48, 48)],
             SavedLayout(game).Select(Bounds));
     }
 

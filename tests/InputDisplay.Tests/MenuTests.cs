@@ -140,15 +140,18 @@ public class MenuTests {
 
         Choose(game, "");
         File.WriteAllText(Path.Combine(game.Folder, "broken.yaml"), "Components: [ unclosed");
+        File.WriteAllText(Path.Combine(game.Folder, "empty.yaml"), "# no layout here\n");
         TextWriter stderr = Console.Error;
         var log = new StringWriter();
         Console.SetError(log);
         try {
             Choose(game, "broken.yaml");
+            Choose(game, "empty.yaml");
         } finally {
             Console.SetError(stderr);
         }
-        Assert.Contains("(Error) [InputDisplay] Failed to import layout", log.ToString());
+        Assert.Contains("(Error) [InputDisplay] Failed to import layout '" + Path.Combine(game.Folder, "broken.yaml"), log.ToString());
+        Assert.Contains("(Error) [InputDisplay] Failed to import layout '" + Path.Combine(game.Folder, "empty.yaml"), log.ToString());
         Assert.Equal(2, Settings.Layouts.Count);
         Assert.Same(imported, Settings.CurrentLayout);
     }
