@@ -113,15 +113,15 @@ public class FloatSlider : TextMenu.Item {
 
         // A range of zero width draws only the label.
         if (max - min > 0f) {
-            float num = RightWidth();
-            Vector2 vector = position + new Vector2(Container.Width - num * 0.5f + lastDir * ValueWiggler.Value * 8f, 0f);
-            ActiveFont.DrawOutline(format(Value), vector, new Vector2(0.5f, 0.5f), Vector2.One * 0.8f, color, 2f, strokeColor);
-            Vector2 vector2 = Vector2.UnitX * (float) (highlighted ? (Math.Sin(sine * 4f) * 4.0) : 0f);
+            float rightWidth = RightWidth();
+            Vector2 valuePosition = position + new Vector2(Container.Width - rightWidth * 0.5f + lastDir * ValueWiggler.Value * 8f, 0f);
+            ActiveFont.DrawOutline(format(Value), valuePosition, new Vector2(0.5f, 0.5f), Vector2.One * 0.8f, color, 2f, strokeColor);
+            Vector2 arrowBob = Vector2.UnitX * (float) (highlighted ? (Math.Sin(sine * 4f) * 4.0) : 0f);
             // Each arrow turns grey and stops bobbing once its end of the range is reached.
-            Vector2 vector3 = position + new Vector2(Container.Width - num + 40f + (lastDir < 0 ? -ValueWiggler.Value * 8f : 0f), 0f) - ((Value > min) ? vector2 : Vector2.Zero);
-            ActiveFont.DrawOutline("<", vector3, new Vector2(0.5f, 0.5f), Vector2.One, (Value > min) ? color : (Color.DarkSlateGray * alpha), 2f, strokeColor);
-            vector3 = position + new Vector2(Container.Width - 40f + ((lastDir > 0) ? (ValueWiggler.Value * 8f) : 0f), 0f) + ((Value < max) ? vector2 : Vector2.Zero);
-            ActiveFont.DrawOutline(">", vector3, new Vector2(0.5f, 0.5f), Vector2.One, (Value < max) ? color : (Color.DarkSlateGray * alpha), 2f, strokeColor);
+            Vector2 arrowPosition = position + new Vector2(Container.Width - rightWidth + 40f + (lastDir < 0 ? -ValueWiggler.Value * 8f : 0f), 0f) - ((Value > min) ? arrowBob : Vector2.Zero);
+            ActiveFont.DrawOutline("<", arrowPosition, new Vector2(0.5f, 0.5f), Vector2.One, (Value > min) ? color : (Color.DarkSlateGray * alpha), 2f, strokeColor);
+            arrowPosition = position + new Vector2(Container.Width - 40f + ((lastDir > 0) ? (ValueWiggler.Value * 8f) : 0f), 0f) + ((Value < max) ? arrowBob : Vector2.Zero);
+            ActiveFont.DrawOutline(">", arrowPosition, new Vector2(0.5f, 0.5f), Vector2.One, (Value < max) ? color : (Color.DarkSlateGray * alpha), 2f, strokeColor);
         }
     }
 }

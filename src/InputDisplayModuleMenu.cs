@@ -40,8 +40,8 @@ public static class InputDisplayModuleMenu {
         menu.AddAll([
             CreateOnOff("Enabled"),
             CreateFloatSlider("Scale", 0.1f, 3f, 0.1f, scale => $"{scale:F1}x"),
-            CreateFloatSlider("NormalOpacity", 0.01f, 1f, 0.01f, scale => $"{scale * 100f:F0}%"),
-            CreateFloatSlider("ReducedOpacity", 0.01f, 1f, 0.01f, scale => $"{scale * 100f:F0}%"),
+            CreateFloatSlider("NormalOpacity", 0.01f, 1f, 0.01f, opacity => $"{opacity * 100f:F0}%"),
+            CreateFloatSlider("ReducedOpacity", 0.01f, 1f, 0.01f, opacity => $"{opacity * 100f:F0}%"),
             CreateSlider("OpacityReduction", [InputDisplayModuleSettings.OpacityReductionTarget.None, InputDisplayModuleSettings.OpacityReductionTarget.Layout, InputDisplayModuleSettings.OpacityReductionTarget.Component])
                 .WithDescription(GetDialog("OpacityReduction_DESC")),
             CreateOnOff("OnlyShowInGame"),

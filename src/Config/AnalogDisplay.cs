@@ -179,19 +179,19 @@ namespace Celeste.Mod.InputDisplay.Config {
             // The editor works in centre and radius, while the stored bounds are a top-left corner
             // and a size. With X = 100 and Width = 96, the centre is 148 and the radius 48.
             var hitboxRadius = Math.Min(Width, Height) / 2;
-            var radiusX = X + hitboxRadius;
-            var radiusY = Y + hitboxRadius;
+            var centerX = X + hitboxRadius;
+            var centerY = Y + hitboxRadius;
 
             // The bounds keep the circle on screen for the radius before this frame's edit, so the
             // clamp is only approximate once the radius changes.
-            ImGui.DragInt("X", ref radiusX, 3, hitboxRadius, 1920 - hitboxRadius, "%d", ImGuiSliderFlags.AlwaysClamp);
-            ImGui.DragInt("Y", ref radiusY, 3, hitboxRadius, 1080 - hitboxRadius, "%d", ImGuiSliderFlags.AlwaysClamp);
+            ImGui.DragInt("X", ref centerX, 3, hitboxRadius, 1920 - hitboxRadius, "%d", ImGuiSliderFlags.AlwaysClamp);
+            ImGui.DragInt("Y", ref centerY, 3, hitboxRadius, 1080 - hitboxRadius, "%d", ImGuiSliderFlags.AlwaysClamp);
             ImGui.DragInt("Radius", ref hitboxRadius, 2, 0, 512, "%d", ImGuiSliderFlags.AlwaysClamp);
 
             // Turning centre and radius back into bounds; a radius of 0 gives a zero-sized
             // component.
-            X = radiusX - hitboxRadius;
-            Y = radiusY - hitboxRadius;
+            X = centerX - hitboxRadius;
+            Y = centerY - hitboxRadius;
             Width = hitboxRadius * 2;
             Height = hitboxRadius * 2;
 

@@ -579,17 +579,17 @@ public class Button : Layout.IComponent {
         // the alternate ones added after it. In Combo mode every listed key (or every listed
         // button) must be held, and an empty list never counts as held, because All on an empty
         // list would be true.
-        foreach (var (keys, buttons, fg, _, stroke, outline, sText, sIcon) in binds) {
-            bool kActive = Action == ActionType.Combo ? 
+        foreach (var (keys, buttons, fg, _, stroke, outline, bindText, bindIcon) in binds) {
+            bool keysHeld = Action == ActionType.Combo ? 
                 keys.Count != 0 && keys.All(key => MInput.Keyboard.Check(key)) :
                 keys.Any(key => MInput.Keyboard.Check(key));
-            bool cActive = Action == ActionType.Combo ?
+            bool buttonsHeld = Action == ActionType.Combo ?
                 buttons.Count != 0 && buttons.All(btn => MInput.GamePads[Input.Gamepad].Check(btn)) :
                 buttons.Any(btn => MInput.GamePads[Input.Gamepad].Check(btn));
 
-            if (kActive || cActive) {
-                text = sText;
-                icon = sIcon;
+            if (keysHeld || buttonsHeld) {
+                text = bindText;
+                icon = bindIcon;
 
                 foregroundColor = fg;
                 strokeColor = stroke;
@@ -662,7 +662,7 @@ public class Button : Layout.IComponent {
         // For example, Climb in DefaultIcon mode has no icon, so it falls back to drawing the
         // text.
         if (Display is DisplayType.DefaultIcon or DisplayType.CustomIcon && icon.Texture is not null) {
-            float width;
+            float iconScale;
             // Size is limited by MaxTextSize and by fitting within 80% of the width and half of
             // the height (80% of the height when not squished). The limits use the configured
             // Width and Height, not the scaled w and h, and the result is then multiplied by
@@ -671,36 +671,36 @@ public class Button : Layout.IComponent {
             if (noReplace) {
                 var maxWidth = Width * 0.8f;
                 var maxHeight = Height / 2f;
-                width = Calc.Min(MaxTextSize, maxWidth / icon.Texture.Width, maxHeight / icon.Texture.Height) * scale;
+                iconScale = Calc.Min(MaxTextSize, maxWidth / icon.Texture.Width, maxHeight / icon.Texture.Height) * scale;
             }
             else {
                 var maxWidth = Width * 0.8f;
                 var maxHeight = Height * 0.8f;
-                width = Calc.Min(MaxTextSize, maxWidth / icon.Texture.Width, maxHeight / icon.Texture.Height) * scale;
+                iconScale = Calc.Min(MaxTextSize, maxWidth / icon.Texture.Width, maxHeight / icon.Texture.Height) * scale;
             }
             
-            icon.Texture.DrawCentered(new(x + w / 2f, y + h / 2f), Color.White * fade, width, icon.Rotation);
+            icon.Texture.DrawCentered(new(x + w / 2f, y + h / 2f), Color.White * fade, iconScale, icon.Rotation);
         }
         else {
-            float ts;
+            float textScale;
             if (noReplace) {
                 var textSize = ActiveFont.Measure(text);
                 var maxWidth = Width * 0.8f;
                 var maxHeight = Height / 2f;
-                ts = Calc.Min(MaxTextSize, maxWidth / textSize.X, maxHeight / textSize.Y) * scale;
+                textScale = Calc.Min(MaxTextSize, maxWidth / textSize.X, maxHeight / textSize.Y) * scale;
             }
             else {
                 var textSize = ActiveFont.Measure(text);
                 var maxWidth = Width * 0.8f;
                 var maxHeight = Height * 0.8f;
-                ts = Calc.Min(MaxTextSize, maxWidth / textSize.X, maxHeight / textSize.Y) * scale;
+                textScale = Calc.Min(MaxTextSize, maxWidth / textSize.X, maxHeight / textSize.Y) * scale;
             }
             
 
             if (StrokeSize <= 0.0f)
-                ActiveFont.Draw(text, new(x + w / 2f, y + h / 2f), new(0.5f, 0.5f), new(ts, ts), Color.White * fade);
+                ActiveFont.Draw(text, new(x + w / 2f, y + h / 2f), new(0.5f, 0.5f), new(textScale, textScale), Color.White * fade);
             else
-                ActiveFont.DrawOutline(text, new(x + w / 2f, y + h / 2f), new(0.5f, 0.5f), new(ts, ts), Color.White * fade, ts * StrokeSize, strokeColor * fade);
+                ActiveFont.DrawOutline(text, new(x + w / 2f, y + h / 2f), new(0.5f, 0.5f), new(textScale, textScale), Color.White * fade, textScale * StrokeSize, strokeColor * fade);
         }
         
         Effects.ColorEffect.End();
@@ -774,7 +774,7 @@ public class Button : Layout.IComponent {
                     foreach (var module in Everest.Modules.Where(HasButtonBindings)) {
                         // Choosing another mod starts on its first binding; choosing the current
                         // one again keeps the chosen binding.
-                        if (ImGui.Selectable(module.Metadata.Name, IsSelectedModule(module)) && IsUsedByModules(module)) {
+                        if (ImGui.Selectable(module.Metadata.Name, IsSelectedModule(module)) && StartsOnFirstBinding(module)) {
                             var first = module.SettingsType.GetProperties().First(p => p.PropertyType == typeof(ButtonBinding));
                             ModdedAction = (module.Metadata.Name, first.Name);
                         }
@@ -1093,7 +1093,7 @@ public class Button : Layout.IComponent {
 
     public static bool ConditionActive(ShowCondition condition, Layout layout) => condition switch {
         ShowCondition.Always => true,
-        ShowCondition.WhileNotAnalogDisplayShown => !layout.Components.Any(c => c is AnalogDisplay dpad && AnalogDisplay.ConditionActive(dpad.Condition)),
+        ShowCondition.WhileNotAnalogDisplayShown => !layout.Components.Any(c => c is AnalogDisplay analogDisplay && AnalogDisplay.ConditionActive(analogDisplay.Condition)),
         ShowCondition.WhileKeyboard => !InputDisplayModule.ShowController,
         ShowCondition.WhileNotFeather => Engine.Scene.Tracker.GetEntity<Player>() is not { StateMachine.State: Player.StStarFly } and not { starFlyTransforming: true },
         _ => throw new ArgumentOutOfRangeException(nameof(condition), condition, null)
@@ -1103,7 +1103,7 @@ public class Button : Layout.IComponent {
     /// True for every module except the selected one, and also true for the selected one when it
     /// has no ButtonBinding settings.
     /// </summary>
-    private bool IsUsedByModules(EverestModule module) {
+    private bool StartsOnFirstBinding(EverestModule module) {
         return module.Metadata.Name != ModdedAction.Mod || !HasButtonBindings(module);
     }
 

@@ -97,12 +97,12 @@ public class Layout {
         var playerRect = Rectangle.Empty;
         Player player = Engine.Scene.Tracker.GetEntity<Player>();
         if (player != null) {
-            Vector2 origin = player.level.WorldToScreen(player.TopLeft);
-            Vector2 origin2 = player.level.WorldToScreen(player.BottomRight);
+            Vector2 topLeft = player.level.WorldToScreen(player.TopLeft);
+            Vector2 bottomRight = player.level.WorldToScreen(player.BottomRight);
             // Min and Abs make the rectangle correct even if the world-to-screen mapping flips an
             // axis. Inflating by 8 adds a margin before anything counts as overlapping.
-            playerRect = new Rectangle((int) Math.Min(origin.X, origin2.X), (int) Math.Min(origin.Y, origin2.Y), (int) Math.Abs(origin.X - origin2.X),
-                (int) Math.Abs(origin.Y - origin2.Y));
+            playerRect = new Rectangle((int) Math.Min(topLeft.X, bottomRight.X), (int) Math.Min(topLeft.Y, bottomRight.Y), (int) Math.Abs(topLeft.X - bottomRight.X),
+                (int) Math.Abs(topLeft.Y - bottomRight.Y));
             playerRect.Inflate(8, 8);
         }
 
