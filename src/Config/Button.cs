@@ -334,7 +334,7 @@ public class Button : Layout.IComponent {
             return;
         
         string text; 
-        var icon = ((MTexture? Texture, float Rotation))(null!, 0.0f);
+        (MTexture? Texture, float Rotation) icon = (null, 0.0f);
 
         List<BindEntry> binds = [];
 

@@ -44,7 +44,7 @@ public class Speedometer : Layout.IComponent {
         SmallTicks = 4,
         LargeTicks = 11,
         MaxSpeed = 400f,
-        AngleOffset = 25 * (float)Math.PI / 180f,
+        AngleOffset = 25 * MathF.PI / 180f,
         NeedleApproach = 3000f,
         Speed = SpeedType.Length,
 
@@ -141,12 +141,12 @@ public class Speedometer : Layout.IComponent {
                 // starting at the bottom (pi/2). For example, with 11 ticks and 25°, the step is
                 // (360-50)/10 = 31°. LargeTicks must be at least 2 or the step divides by zero,
                 // and Configure enforces that.
-                float angle = i * (2 * (float)Math.PI - AngleOffset * 2) / (LargeTicks - 1) + AngleOffset + (float)Math.PI / 2;
+                float angle = i * (2 * MathF.PI - AngleOffset * 2) / (LargeTicks - 1) + AngleOffset + MathF.PI / 2;
                 var pos = center + Calc.AngleToVector(angle, r);
                 Draw.rect.X = (int)pos.X;
                 Draw.rect.Y = (int)pos.Y;
                 Draw.SpriteBatch.Draw(Draw.Pixel.Texture.Texture_Safe, Draw.rect, Draw.Pixel.ClipRect,
-                    Color.White * fade, angle - (float)Math.PI / 2, new Vector2(0.5f, 1), SpriteEffects.None, 0);
+                    Color.White * fade, angle - MathF.PI / 2, new Vector2(0.5f, 1), SpriteEffects.None, 0);
             }
             ColorEffect.End();
 
@@ -158,7 +158,7 @@ public class Speedometer : Layout.IComponent {
             var labelSize = Math.Max(lastLabelSize.X, lastLabelSize.Y) / 2f * TextSize * scale;
             ColorEffect.Begin(TextColor, spriteBatchMatrix);
             for (int i = 0; i < LargeTicks; i++) {
-                float angle = i * (2 * (float)Math.PI - AngleOffset * 2) / (LargeTicks - 1) + AngleOffset + (float)Math.PI / 2;
+                float angle = i * (2 * MathF.PI - AngleOffset * 2) / (LargeTicks - 1) + AngleOffset + MathF.PI / 2;
                 var pos = center + Calc.AngleToVector(angle, r - LargeTickLength * scale * 1.1f - labelSize);
                 // Labels run linearly from 0 up to MaxSpeed and are shown with no decimals.
                 float speed = MaxSpeed / (LargeTicks - 1) * i;
@@ -181,14 +181,14 @@ public class Speedometer : Layout.IComponent {
             // LargeTicks-1 gaps, and each gap is split into SmallTicks+1 equal parts.
             for (int i = 0; i < LargeTicks - 1; i++) {
                 for (int j = 0; j < SmallTicks; j++) {
-                    float angle1 = i * (2 * (float)Math.PI - AngleOffset * 2) / (LargeTicks - 1) + AngleOffset + (float)Math.PI / 2;
-                    float angle2 = (i + 1) * (2 * (float)Math.PI - AngleOffset * 2) / (LargeTicks - 1) + AngleOffset + (float)Math.PI / 2;
+                    float angle1 = i * (2 * MathF.PI - AngleOffset * 2) / (LargeTicks - 1) + AngleOffset + MathF.PI / 2;
+                    float angle2 = (i + 1) * (2 * MathF.PI - AngleOffset * 2) / (LargeTicks - 1) + AngleOffset + MathF.PI / 2;
                     float angle = (j + 1) * (1f / (SmallTicks + 1)) * (angle2 - angle1) + angle1;
                     var pos = center + Calc.AngleToVector(angle, r);
                     Draw.rect.X = (int)pos.X;
                     Draw.rect.Y = (int)pos.Y;
                     Draw.SpriteBatch.Draw(Draw.Pixel.Texture.Texture_Safe, Draw.rect, Draw.Pixel.ClipRect,
-                        Color.White * fade, angle - (float)Math.PI / 2, new Vector2(0.5f, 1), SpriteEffects.None, 0);
+                        Color.White * fade, angle - MathF.PI / 2, new Vector2(0.5f, 1), SpriteEffects.None, 0);
                 }
             }
             ColorEffect.End();
@@ -270,7 +270,7 @@ public class Speedometer : Layout.IComponent {
             float needleWidth = wNeedle * scale;
             float needleTail = NeedleCenterSize * 2f;
             // Speeds above MaxSpeed are not clamped, so the needle can rotate past the last tick.
-            float angle = currentSpeed / MaxSpeed * (2 * (float)Math.PI - AngleOffset * 2) + AngleOffset;
+            float angle = currentSpeed / MaxSpeed * (2 * MathF.PI - AngleOffset * 2) + AngleOffset;
             // The needle is a quad from a narrow tip at NeedleLength of the radius to a wider tail
             // behind the centre. Indices 0,2,3 and 1,0,3 form its two triangles.
             var vertices = new[] {

@@ -250,7 +250,7 @@ public class ColorConfig {
             case ColorEffect.ColorType.ChromaWave: {
                 // Splits the remaining width between the speed and alpha sliders that share the
                 // row.
-                ImGui.PushItemWidth((remainingWidth / 2) - ImGui.GetStyle().ItemInnerSpacing.X * 1);
+                ImGui.PushItemWidth((remainingWidth / 2) - ImGui.GetStyle().ItemInnerSpacing.X);
                 ImGui.SameLine();
                 ImGui.SliderFloat($"##AnimationSpeed{label}", ref config.ScrollSpeed.X, 1, 300, "Animation Speed: %.0f", ImGuiSliderFlags.AlwaysClamp);
                 {

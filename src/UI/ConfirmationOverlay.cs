@@ -13,13 +13,12 @@ public class ConfirmationOverlay : Overlay {
     public event Action OnConfirm;
 
     public ConfirmationOverlay() {
-        TextMenu textMenu;
-        (textMenu = new TextMenu()).Add(new TextMenu.Header(Dialog.Clean("FILE_DELETE_REALLY")));
-        textMenu.Add(new TextMenu.Button(Dialog.Clean("FILE_DELETE_NO")) {
+        menu = new TextMenu();
+        menu.Add(new TextMenu.Header(Dialog.Clean("FILE_DELETE_REALLY")));
+        menu.Add(new TextMenu.Button(Dialog.Clean("FILE_DELETE_NO")) {
             ConfirmSfx = "event:/ui/main/button_back" }.Pressed(Cancel));
-        textMenu.Add(new TextMenu.Button(Dialog.Clean("FILE_DELETE_YES")) {
+        menu.Add(new TextMenu.Button(Dialog.Clean("FILE_DELETE_YES")) {
             ConfirmSfx = "event:/ui/main/savefile_delete" }.Pressed(Confirm));
-        menu = textMenu;
         // Drawn in front of other entities so the menu sits above the fade.
         menu.Depth = -1000001;
         // Index 1 is the "No" button (0 is the header), so the default choice does not delete.
