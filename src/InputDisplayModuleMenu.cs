@@ -56,7 +56,7 @@ public static class InputDisplayModuleMenu {
             CreateButton("ImportLayout", () => {
                 NativeFileDialogSharp.DialogResult result = NativeFileDialogSharp.Dialog.FileOpen("yaml", Everest.PathGame);
                 if (result.IsError) {
-                    Logger.Error("InputDisplay", "Failed to open file-picker: " + result.ErrorMessage);
+                    Logger.Error(InputDisplayModule.Tag, "Failed to open file-picker: " + result.ErrorMessage);
                     return;
                 }
                 // Cancelling the picker is neither an error nor OK, so it returns without logging.
@@ -74,14 +74,14 @@ public static class InputDisplayModuleMenu {
                     Settings.Layouts.Add(layout);
                     Settings.LayoutIndex = Settings.Layouts.Count - 1;
                 } catch (Exception ex) {
-                    Logger.Error("InputDisplay", $"Failed to import layout '{result.Path}'");
+                    Logger.Error(InputDisplayModule.Tag, $"Failed to import layout '{result.Path}'");
                     Logger.LogDetailed(ex);
                 }
             }),
             CreateButton("ExportLayout", () => {
                 NativeFileDialogSharp.DialogResult result = NativeFileDialogSharp.Dialog.FileSave("yaml", Everest.PathGame);
                 if (result.IsError) {
-                    Logger.Error("InputDisplay", $"Failed to open file-saver: " + result.ErrorMessage);
+                    Logger.Error(InputDisplayModule.Tag, "Failed to open file-saver: " + result.ErrorMessage);
                     return;
                 }
                 if (!result.IsOk) {
@@ -102,7 +102,7 @@ public static class InputDisplayModuleMenu {
                     using StreamWriter writer = new(fs);
                     InputDisplayModuleSettings.Serializer.Serialize(writer, Settings.CurrentLayout, typeof(Layout));
                 } catch (Exception ex) {
-                    Logger.Error("InputDisplay", $"Failed to export layout '{path}'");
+                    Logger.Error(InputDisplayModule.Tag, $"Failed to export layout '{path}'");
                     Logger.LogDetailed(ex);
                 }
             }),

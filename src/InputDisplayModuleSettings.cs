@@ -124,7 +124,7 @@ public class InputDisplayModuleSettings : EverestModuleSettings {
                 using StreamReader reader = File.OpenText(SettingsPath);
                 settings = Deserializer.Deserialize<InputDisplayModuleSettings>(reader) ?? new();
             } catch (Exception ex) {
-                Logger.Error("InputDisplay", $"Failed to load settings from '{SettingsPath}', using the defaults");
+                Logger.Error(InputDisplayModule.Tag, $"Failed to load settings from '{SettingsPath}', using the defaults");
                 Logger.LogDetailed(ex);
                 settings = new();
             }

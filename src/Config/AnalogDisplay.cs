@@ -112,7 +112,7 @@ namespace Celeste.Mod.InputDisplay.Config {
         public void Render(float x, float y, float w, float h, float scale, float fade, Layout layout,
             Matrix spriteBatchMatrix) {
             var layoutOverlayFade =
-                Engine.Scene is IOverlayHandler { Overlay: UI.LayoutConfigOverlay } ? 0.3f : 0.0f;
+                Engine.Scene is IOverlayHandler { Overlay: UI.LayoutConfigOverlay } ? UI.LayoutConfigOverlay.HiddenAlpha : 0.0f;
             // Fades toward 1 while the condition holds, otherwise toward 0.3 while the layout
             // editor is open (so hidden widgets stay visible for editing) or 0 elsewhere. At 7 per
             // second a full fade takes about 1/7 s.

@@ -323,7 +323,7 @@ public class Button : Layout.IComponent {
         // vanishing, so they can still be picked. The fade speed of 7 per second uses scaled game
         // time.
         float targetSelfFade = Engine.Scene is IOverlayHandler overlay && overlay.Overlay is UI.LayoutConfigOverlay
-            ? 0.3f
+            ? UI.LayoutConfigOverlay.HiddenAlpha
             : 0.0f;
         selfFade = Calc.Approach(selfFade, ConditionActive(Condition, layout) ? 1.0f : targetSelfFade, Engine.DeltaTime * 7.0f);
         

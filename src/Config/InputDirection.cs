@@ -44,7 +44,7 @@ public class InputDirection : Layout.IComponent {
         // 0.3 when the layout editor overlay is open so hidden pieces can still be placed. At a
         // rate of 7 per second, going from 0 to 1 takes about a seventh of a second.
         selfFade = Calc.Approach(selfFade, Button.ConditionActive(Condition, layout) ? 1f :
-            Engine.Scene is IOverlayHandler { Overlay: LayoutConfigOverlay } ? 0.3f : 0f,
+            Engine.Scene is IOverlayHandler { Overlay: LayoutConfigOverlay } ? LayoutConfigOverlay.HiddenAlpha : 0f,
             Engine.DeltaTime * 7f);
         fade *= selfFade;
         if (fade <= 0f) return;

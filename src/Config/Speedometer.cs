@@ -351,10 +351,10 @@ public class Speedometer : Layout.IComponent {
             LargeTicks = Math.Max(LargeTicks, 2);
             ImGui.InputFloat("Maximum Speed", ref MaxSpeed, 1f, 10f);
 
-            float angleDeg = AngleOffset * (180f / (float)Math.PI);
+            float angleDeg = AngleOffset * Calc.RAD2DEG;
             // AngleOffset is stored in radians but edited in degrees within 5-90.
             ImGui.DragFloat("Angle Offset", ref angleDeg, 0.1f, 5f, 90f, "%.0f°", ImGuiSliderFlags.AlwaysClamp);
-            AngleOffset = angleDeg * ((float)Math.PI / 180f);
+            AngleOffset = angleDeg * Calc.DEG2RAD;
         }
 
         // The upper bound equals the snap threshold used in Render, so the maximum value reads as

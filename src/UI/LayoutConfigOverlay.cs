@@ -27,7 +27,8 @@ public class LayoutConfigOverlay : Overlay
     public new event Action OnExit;
 
     /// <summary>
-    /// Grid lines are drawn at this fraction of full opacity.
+    /// Components hidden by their show condition, and the grid lines, are drawn at this fraction
+    /// of full opacity while the editor is open.
     /// </summary>
     public const float HiddenAlpha = 0.3f;
 

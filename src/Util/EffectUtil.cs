@@ -22,13 +22,13 @@ public static class EffectUtil {
                 effectCache[path] = effect;
                 return effect;
             } catch(Exception e) {
-                Logger.Error("InputDisplay", $"Failed to load the shader '{path}'");
-                Logger.Error("InputDisplay", $"Exception: \n{e}");
+                Logger.Error(InputDisplayModule.Tag, $"Failed to load the shader '{path}'");
+                Logger.Error(InputDisplayModule.Tag, $"Exception: \n{e}");
             }
         }
         // Also reached after a load exception, so a failed load logs both the load error and this
         // not-found message.
-        Logger.Error("InputDisplay", $"Failed to find the shader '{path}'");
+        Logger.Error(InputDisplayModule.Tag, $"Failed to find the shader '{path}'");
         return null;
     }
 }

@@ -28,7 +28,7 @@ public static class ImGuiUtil {
         if(ImGui.Button("Select File##" + label)) {
             var result = NativeFileDialogSharp.Dialog.FileOpen("png", Everest.PathGame);
             if(result.IsError) {
-                Logger.Error("InputDisplay", $"Failed to open file-picker: {result.ErrorMessage}");
+                Logger.Error(InputDisplayModule.Tag, $"Failed to open file-picker: {result.ErrorMessage}");
             } else if(result.IsOk) {
                 path = result.Path;
                 changed = true;
@@ -53,7 +53,7 @@ public static class ImGuiUtil {
         if(ImGui.Button("Select File##" + label)) {
             var result = NativeFileDialogSharp.Dialog.FileOpen("png", Everest.PathGame);
             if(result.IsError) {
-                Logger.Error("InputDisplay", $"Failed to open file-picker: {result.ErrorMessage}");
+                Logger.Error(InputDisplayModule.Tag, $"Failed to open file-picker: {result.ErrorMessage}");
             } else if(result.IsOk) {
                 path = result.Path;
                 changed = true;
